@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
+using log4net;
 using aqua.ProcessEngine.QTP.AgentLogic;
 
 namespace aqua.ProcessEngine.QTP
@@ -11,6 +12,7 @@ namespace aqua.ProcessEngine.QTP
     /// </summary>
     public class MainForm : Form
     {
+        private static readonly ILog _Log = LogManager.GetLogger(typeof(MainForm));
         private readonly RichTextBox _LogBox = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true };
         private readonly Queue<KeyValuePair<String, bool>> _Lines = new Queue<KeyValuePair<String, bool>>();
 
@@ -27,6 +29,7 @@ namespace aqua.ProcessEngine.QTP
             String explanation;
             if (AgentLogicController.CheckVersion(out explanation))
             {
+                _Log.Info("Agent version " + AgentLogicController.GetExecutingAssemblyVersion() + " accepted by the server.");
                 AgentLogicController.InitializeWorkerThreads();
             }
             else

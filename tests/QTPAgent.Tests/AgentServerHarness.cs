@@ -24,6 +24,8 @@ namespace QTPAgent.Tests
 
         public AgentServerHarness(string serverVersion = null)
         {
+            // The agent reads aquaAgentLog.config from the current folder.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             Tasks = Directory.CreateDirectory(Path.Combine(Root, "tasks")).FullName;
             _Server = new AgentServer.AgentServer(Url, "agent1", serverVersion ?? AgentLogicController.GetExecutingAssemblyVersion(), Tasks, _Output);
             AgentConfiguration.AgentCode = "agent1";
