@@ -1,18 +1,31 @@
 using System;
+using System.Net;
 using System.Web.Services;
 using System.Web.Services.Description;
 using System.Web.Services.Protocols;
 using System.Xml.Serialization;
+using aqua.ProcessEngine.QTP.AgentLogic;
 
 namespace aqua.ProcessEngine.WebServiceProxy
 {
     /// <summary>
     /// SOAP client of the server's agent web service (document/literal), in the form of a
-    /// generated web reference. Url is set by each caller.
+    /// generated web reference. Url is set by each caller; the proxy, when proxyHost is set, here.
     /// </summary>
     [WebServiceBinding(Name = "aquaAgentWebserviceSoap", Namespace = "http://tempuri.org/")]
     public class aquaAgentWebservice : SoapHttpClientProtocol
     {
+        public aquaAgentWebservice()
+        {
+            if (!String.IsNullOrEmpty(AgentConfiguration.ProxyHost))
+            {
+                Proxy = new WebProxy(AgentConfiguration.ProxyHost, AgentConfiguration.ProxyPort)
+                {
+                    Credentials = new NetworkCredential(AgentConfiguration.ProxyUsername, AgentConfiguration.ProxyPassword)
+                };
+            }
+        }
+
         [SoapDocumentMethod("http://tempuri.org/CheckAgentVersion", RequestNamespace = "http://tempuri.org/", ResponseNamespace = "http://tempuri.org/", Use = SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
         public AgentVersionCheckResult CheckAgentVersion(string agentCode, string agentVersion)
         {

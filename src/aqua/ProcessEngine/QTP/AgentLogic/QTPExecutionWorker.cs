@@ -132,6 +132,11 @@ namespace aqua.ProcessEngine.QTP.AgentLogic
                         }
 
                         SendStatusUpdateWithLogMessage(task.ProcessElementExecutionId, ProcessElementExecutionStatus.InProgress, "Starting execution", ExecutionLogMessageType.Info);
+                        t = new Timer(state =>
+                        {
+                            if (SendInProgressStatusAndCheckForAbort(task.ProcessElementExecutionId, new List<ExecutionLogMessage>()))
+                                _aborted = true;
+                        }, null, AgentConfiguration.KeepAliveSendingFrequencyMs, AgentConfiguration.KeepAliveSendingFrequencyMs);
 
                         QuickTest.Application QTPApplication = new QuickTest.Application();
                         QTPApplication.Launch();
