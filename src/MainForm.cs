@@ -15,11 +15,13 @@ namespace aqua.ProcessEngine.QTP
         private static readonly ILog _Log = LogManager.GetLogger(typeof(MainForm));
         private readonly RichTextBox _LogBox = new RichTextBox { Dock = DockStyle.Fill, ReadOnly = true };
         private readonly Queue<KeyValuePair<String, bool>> _Lines = new Queue<KeyValuePair<String, bool>>();
+        private readonly Font _BoldFont;
 
         public MainForm()
         {
             Text = AgentConfiguration.WindowTitle;
             Controls.Add(_LogBox);
+            _BoldFont = new Font(_LogBox.Font, FontStyle.Bold);
         }
 
         protected override void OnLoad(EventArgs e)
@@ -67,7 +69,7 @@ namespace aqua.ProcessEngine.QTP
             _LogBox.Clear();
             foreach (KeyValuePair<String, bool> line in _Lines)
             {
-                _LogBox.SelectionFont = new Font(_LogBox.Font, line.Value ? FontStyle.Bold : FontStyle.Regular);
+                _LogBox.SelectionFont = line.Value ? _BoldFont : _LogBox.Font;
                 _LogBox.AppendText(line.Key + Environment.NewLine);
             }
         }

@@ -24,6 +24,7 @@ namespace AgentServer
         private const string Namespace = "http://tempuri.org/";
         private readonly HttpListener _Listener = new HttpListener();
         private readonly HashSet<int> _HandedOut = new HashSet<int>();
+        private readonly Dictionary<string, XmlSerializer> _Serializers = new Dictionary<string, XmlSerializer>();
         private readonly string _AgentCode;
         private readonly string _Version;
         private readonly string _Tasks;
@@ -160,24 +161,40 @@ namespace AgentServer
             return Directory.GetFiles(Path.Combine(_Tasks, id.ToString())).OrderBy(f => f, StringComparer.Ordinal).ToArray();
         }
 
-        private static T Parameter<T>(XmlElement call, string name)
+        private T Parameter<T>(XmlElement call, string name)
         {
             XmlElement element = call[name, Namespace];
             if (element == null)
                 return default(T);
-            return (T)new XmlSerializer(typeof(T), new XmlRootAttribute(name) { Namespace = Namespace }).Deserialize(new XmlNodeReader(element));
+            return (T)Serializer(typeof(T), name).Deserialize(new XmlNodeReader(element));
         }
 
-        private static string Serialize(object result, string name)
+        private string Serialize(object result, string name)
         {
             if (result == null)
                 return "";
             StringBuilder xml = new StringBuilder();
             using (XmlWriter writer = XmlWriter.Create(xml, new XmlWriterSettings { OmitXmlDeclaration = true }))
             {
-                new XmlSerializer(result.GetType(), new XmlRootAttribute(name) { Namespace = Namespace }).Serialize(writer, result);
+                Serializer(result.GetType(), name).Serialize(writer, result);
             }
             return xml.ToString();
+        }
+
+        /// <summary>
+        /// A serializer made with its own root is not cached by the framework, so it is kept here.
+        /// Each server answers its requests one at a time, on its listening thread.
+        /// </summary>
+        private XmlSerializer Serializer(Type type, string root)
+        {
+            string key = type.FullName + " " + root;
+            XmlSerializer serializer;
+            if (!_Serializers.TryGetValue(key, out serializer))
+            {
+                serializer = new XmlSerializer(type, new XmlRootAttribute(root) { Namespace = Namespace });
+                _Serializers[key] = serializer;
+            }
+            return serializer;
         }
 
         private void Print(string line)
