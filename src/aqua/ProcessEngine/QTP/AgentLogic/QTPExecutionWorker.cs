@@ -86,6 +86,7 @@ namespace aqua.ProcessEngine.QTP.AgentLogic
                 if (task != null)
                 {
                     Timer t = null;
+                    QuickTest.Application QTPApplication = null;
                     try
                     {
                         AquaCallbackHelper cbHelper = 
@@ -138,7 +139,7 @@ namespace aqua.ProcessEngine.QTP.AgentLogic
                                 _aborted = true;
                         }, null, AgentConfiguration.KeepAliveSendingFrequencyMs, AgentConfiguration.KeepAliveSendingFrequencyMs);
 
-                        QuickTest.Application QTPApplication = new QuickTest.Application();
+                        QTPApplication = new QuickTest.Application();
                         QTPApplication.Launch();
                         QTPApplication.Visible = false;
                         QTPApplication.Open(destFolder, false, false);
@@ -211,6 +212,16 @@ namespace aqua.ProcessEngine.QTP.AgentLogic
                         QTPKeepaliveWorker.AgentStatus = AgentServerExecutionStatus.Idle;
                         SendStatusUpdateWithLogMessage(task.ProcessElementExecutionId, ProcessElementExecutionStatus.Error, "A problem occured while executing the QTP script:\n" + ex.Message, ExecutionLogMessageType.Fatal);
                         _Log.Error("A problem occured while the QTP script: " + ex.Message);
+                        if (QTPApplication != null)
+                        {
+                            try
+                            {
+                                // Quit can fail when the application has already quit, so the
+                                // error is ignored.
+                                QTPApplication.Quit();
+                            }
+                            catch (Exception) { }
+                        }
                     }
                     finally
                     {
