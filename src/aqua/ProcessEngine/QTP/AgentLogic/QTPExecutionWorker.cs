@@ -146,9 +146,7 @@ namespace aqua.ProcessEngine.QTP.AgentLogic
 
                         QuickTest.Parameters QTPPars = QTPApplication.Test.ParameterDefinitions.GetParameters();
 
-                        QuickTest.RunResultsOptions QTPResultsOpt = null;
-
-                        QTPResultsOpt = new QuickTest.RunResultsOptions
+                        QuickTest.RunResultsOptions QTPResultsOpt = new QuickTest.RunResultsOptions
                         {
                             ResultsLocation = destFolder + Path.DirectorySeparatorChar + "Res1"
                         };
